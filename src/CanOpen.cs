@@ -169,6 +169,8 @@ namespace VelbeFen.Communication
                     if (!writeLogMessagesToFile())
                         Thread.Sleep(200);
                 }
+                // Entries queued just before Stop are written too.
+                while (writeLogMessagesToFile()) { }
             }
             catch (ThreadAbortException)
             {
