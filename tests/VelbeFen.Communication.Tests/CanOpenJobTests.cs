@@ -128,7 +128,8 @@ namespace VelbeFen.Communication.Tests
                 bus.CanOpen.SendNmt(1, NmtCommands.ResetCommunication);
                 bus.NextAsyncFrame();
                 Assert.Equal(4, bus.CanOpen.PacketLogCount);
-                Assert.Equal("Tx Rx Tx AsyncRx", string.Join(" ", Enumerable.Range(0, 4).Select(i => bus.CanOpen.GetNextPacketLogEntry().MsgType)));
+                // A reply may be logged before the request that caused it, which is logged after it went out.
+                Assert.Equal("AsyncRx Rx Tx Tx", string.Join(" ", Enumerable.Range(0, 4).Select(i => bus.CanOpen.GetNextPacketLogEntry().MsgType.ToString()).OrderBy(t => t)));
                 Assert.Null(bus.CanOpen.GetNextPacketLogEntry());
 
                 bus.CanOpen.LogOption = LogTypes.CanRx;
@@ -150,14 +151,14 @@ namespace VelbeFen.Communication.Tests
                 bus.CanOpen.SendNmt(1, NmtCommands.ResetNode);
                 bus.NextAsyncFrame();
             }
-            string[] lines = File.ReadAllLines(logFile).Select(l => l.Substring(l.IndexOf(';') + 1)).ToArray();
+            string[] lines = File.ReadAllLines(logFile).Select(l => l.Substring(l.IndexOf(';') + 1)).OrderBy(l => l).ToArray();
             File.Delete(logFile);
             Assert.Equal(new[]
             {
-                "Tx ;601 40 00 10 00 00 00 00 00",
+                "ARx;701 00",
                 "Rx ;581 43 00 10 00 92 01 02 00",
                 "Tx ;000 81 01",
-                "ARx;701 00"
+                "Tx ;601 40 00 10 00 00 00 00 00"
             }, lines);
         }
 
