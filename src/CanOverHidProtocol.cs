@@ -13,6 +13,7 @@ namespace VelbeFen.Communication
         const int cobIdMask = 0x7FF;          // CAN-identifier mask for all bits valid
         const char cmdEnd = '\r';             // end of every command and reply
         const char errorReply = '\a';         // BEL: the adapter refused a command
+        static readonly char[] lineEnds = { cmdEnd, errorReply };
         const int defaultCanBaudrate = 500;
         /// <summary>
         /// The CAN bitrates in kbit that the S command selects, in the order of its digit.
@@ -88,7 +89,7 @@ namespace VelbeFen.Communication
             dataLength = 0;
             string rxStr = rxPacket.ToString();
             int end;
-            while ((end = rxStr.IndexOfAny(new char[] { cmdEnd, errorReply })) > -1)
+            while ((end = rxStr.IndexOfAny(lineEnds)) > -1)
             {
                 rxPacket.Remove(0, end + 1);
                 if (rxStr[end] == errorReply)
