@@ -164,7 +164,7 @@ namespace VelbeFen.Communication
         {
             try
             {
-                while (rxThreadRun)
+                while (fileThreadRun)
                 {
                     if (!writeLogMessagesToFile())
                         Thread.Sleep(200);
@@ -230,7 +230,16 @@ namespace VelbeFen.Communication
             if (i > 0)
             {
                 // append string builder to file
-                System.IO.File.AppendAllText (logFilePath, fileLogMsgBuilder.ToString ());
+                try
+                {
+                    System.IO.File.AppendAllText (logFilePath, fileLogMsgBuilder.ToString ());
+                }
+                catch (IOException ex)
+                {
+                    // A locked file or a missing folder loses this batch and is reported; later
+                    // batches are tried again.
+                    onRxError(new ExceptionEventArgs(ex));
+                }
                 return true;
             }
             return false;
@@ -319,7 +328,7 @@ namespace VelbeFen.Communication
         /// Decodes an expedited SDO frame. The index is little-endian in bytes 1–2 and the subindex
         /// is in byte 3. Bits 2–3 of the header give n, the number of unused bytes, so the payload
         /// length is 4 − n. For example, header 0x4B gives n = 2 and a length of 2. Data is
-        /// assembled little-endian from bytes 4 up to dataLength − 1, so bytes 34 12 00 00 give
+        /// assembled little-endian from that many bytes from byte 4 on, so bytes 34 12 FF FF give
         /// 0x1234. For a four-byte payload the result is a signed int.
         /// </summary>
         public void CanToSdo(int cobId, byte[] data, int dataLength, SdoPacket sdoObj)
@@ -334,7 +343,7 @@ namespace VelbeFen.Communication
 
             if (dataLength <= 8)
             {
-                for (int i = 0; i < dataLength - 4; i++)
+                for (int i = 0; i < dataLength - 4 && i < sdoObj.DataLength; i++)
                 {
                     sdoObj.Data += (data[i + 4] << (i << 3));
                 }

@@ -169,7 +169,8 @@ namespace VelbeFen.Communication
             // The ": sD :" marker anchors the parse; the identifier and data positions are both
             // counted from it, so a change in the gateway's spacing shifts every field.
             int pos = rxStr.IndexOf(": sD :");      // no timestamp, end of identifier, classic CAN standard frame
-			if (pos > -1)
+            int errStart = rxStr.IndexOf("ERROR:");
+			if (pos > -1 && (errStart == -1 || errStart > pos))     // an error line before the frame goes first
             {
                 int end = rxStr.IndexOf("\r\n", pos);
 				if (end > -1)
@@ -193,10 +194,7 @@ namespace VelbeFen.Communication
                                 }
                                 catch (Exception ex)
                                 {
-                                    System.Windows.Forms.MessageBox.Show(ex.StackTrace, ex.Message);
-
-                                    Console.Out.WriteLine(ex.StackTrace);
-                                    Console.Out.WriteLine(ex.Message);
+                                    throw new CanTransportProtocolException(strings.HorchBadHex + " " + cobIdStr, ex);
                                 }
                                 // Data bytes start seven characters after the marker and are read
                                 // as two hex digits every three characters, e.g. "01 02 " gives
@@ -220,10 +218,7 @@ namespace VelbeFen.Communication
                                         }
                                         catch (Exception ex)
                                         {
-                                            System.Windows.Forms.MessageBox.Show(ex.StackTrace, ex.Message);
-
-                                            Console.Out.WriteLine(ex.StackTrace);
-                                            Console.Out.WriteLine(ex.Message);
+                                            throw new CanTransportProtocolException(strings.HorchBadHex + " " + dataStr, ex);
                                         }
                                         dataLength++;
                                         dataPos += 3;
@@ -243,9 +238,9 @@ namespace VelbeFen.Communication
                         finally
                         {
                             // Runs whether parsing succeeded or threw, so a bad line is dropped
-                            // from the buffer and never parsed again; the two extra characters
-                            // remove the "\r\n".
-                            rxPacket.Remove(start, end - start + 2);
+                            // from the buffer and never parsed again, together with any other
+                            // text before it; the two extra characters remove the "\r\n".
+                            rxPacket.Remove(0, end + 2);
                         }
                     }
                     else    // start pos is < 0
@@ -256,8 +251,7 @@ namespace VelbeFen.Communication
             }
             else    // find other packet types than "standard data"
             {
-                int errStart = rxStr.IndexOf("ERROR:");
-                if (errStart != -1)
+                if (errStart != -1 && rxStr.IndexOf("\n", errStart) != -1)     // a partial line waits for more data
                 {
                     int errEnd = rxStr.IndexOf("\n", errStart);
                     // The seven skipped characters are "ERROR:" and the space after it; the reason
@@ -362,8 +356,8 @@ namespace VelbeFen.Communication
         /// </summary>
         void initCanInterface()
         {
-            // Sent after the bitrate command in Open; the order of the two commands is kept the
-            // same in both Open overloads.
+            // Sent before the bitrate command in Open, since the reset sets 120 kbit; the order of
+            // the two commands is kept the same in both Open overloads.
             string str = "ThR\n";
 			byte[] strBytes = ascii.GetBytes(str);
             int count = ascii.GetByteCount(str);
@@ -377,8 +371,8 @@ namespace VelbeFen.Communication
         {
             // The connection must be open before the bitrate and reset commands can be sent.
             tcpIp.Open();
-            setCanBitrate(defaultCanBaudrate);          // default CAN bus baudrate
             initCanInterface();
+            setCanBitrate(defaultCanBaudrate);          // default CAN bus baudrate
         }
         
         /// <summary>
@@ -390,8 +384,8 @@ namespace VelbeFen.Communication
         public void Open(int canBaudrate)
         {
             tcpIp.Open();
-            setCanBitrate(canBaudrate);
             initCanInterface();
+            setCanBitrate(canBaudrate);
         }
 
         /// <summary>

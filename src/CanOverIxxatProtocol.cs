@@ -209,12 +209,11 @@ namespace VelbeFen.Communication
                 end = rxStr.IndexOf(rxPacketEnd);
                 if (end > -1)
                 {
-                    // The header searches cover the whole buffer, not only the first line, so a
-                    // header that appears after the first line terminator is compared against end
-                    // below.
-                    if (rxStr.IndexOf(anyDataFrameHeader) > -1)
+                    // The header searches cover the first line only, so a later line waits for
+                    // the next pass.
+                    if (rxStr.IndexOf(anyDataFrameHeader, 0, end) > -1)
                     {
-                        dataPos = rxStr.IndexOf(stdDataFrameHeader);
+                        dataPos = rxStr.IndexOf(stdDataFrameHeader, 0, end);
                         if (dataPos > -1)
                         {
                             if (dataPos < end)
@@ -239,10 +238,8 @@ namespace VelbeFen.Communication
                                         }
                                         catch (Exception ex)
                                         {
-                                            System.Windows.Forms.MessageBox.Show(ex.StackTrace, ex.Message);
-
-                                            Console.Out.WriteLine(ex.StackTrace);
-                                            Console.Out.WriteLine(ex.Message);
+                                            rxPacket.Remove(0, end + 2);     // don't want to see that packet again
+                                            throw new CanTransportProtocolException(strings.IxxatBadHex + " " + rxStrParts[2], ex);
                                         }
                                         if (dataLength > data.Length)
                                         {
@@ -256,10 +253,8 @@ namespace VelbeFen.Communication
                                             }
                                             catch (Exception ex)
                                             {
-                                                System.Windows.Forms.MessageBox.Show(ex.StackTrace, ex.Message);
-
-                                                Console.Out.WriteLine(ex.StackTrace);
-                                                Console.Out.WriteLine(ex.Message);
+                                                rxPacket.Remove(0, end + 2);     // don't want to see that packet again
+                                                throw new CanTransportProtocolException(strings.IxxatBadHex + " " + rxStrParts[3 + i], ex);
                                             }
                                         }
                                         // Everything up to and including this line's terminator is
@@ -340,7 +335,8 @@ namespace VelbeFen.Communication
             {
                 throw new ArgumentNullException();
             }
-            if (!extractStdCan(rxSb, out cobId, data, out dataLength))
+            // Frames already buffered by an earlier read are returned first.
+            if (!(res = extractStdCan(rxSb, out cobId, data, out dataLength)))
             {
                 while (!res)
                 {

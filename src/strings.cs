@@ -12,10 +12,12 @@ namespace VelbeFen.Communication
         public static string CanOpenTimeoutException = "The device did not answer within the timeout.";
         public static string CmdSpecifierException = "The device answered with an unexpected SDO command specifier";
         public static string HorchCobIdNotFound = "Horch gateway: the CAN identifier of the received message was not found.";
+        public static string HorchBadHex = "Horch gateway: the received message holds a field that is not hexadecimal:";
         public static string HorchErrorRx = "Horch gateway reported an error:";
         public static string HorchStartPosInvalid = "Horch gateway: the received message does not start with a CAN identifier.";
         public static string HorchTooMuchCanBytes = "Horch gateway: the received message has more than 8 data bytes.";
         public static string InvalidSdoUlLength = "The uploaded length differs from the length the device announced.";
+        public static string IxxatBadHex = "IXXAT gateway: the received message holds a field that is not hexadecimal:";
         public static string IxxatErrorMsg = "IXXAT gateway reported an error:";
         public static string IxxatExtCanMsg = "IXXAT gateway: received a message that is not a standard data frame:";
         public static string IxxatIncorrectCanSize = "IXXAT gateway: the received message has an invalid data length:";

@@ -40,7 +40,7 @@ namespace VelbeFen.Communication.Tests
         }
 
         [Theory]
-        [InlineData(true, "b 250\nThR\n", "w 0x123 0x01 0xab \n", "ID=00000581 : sD : 43 00 10 00\r\n")]
+        [InlineData(true, "ThR\nb 250\n", "w 0x123 0x01 0xab \n", "ID=00000581 : sD : 43 00 10 00\r\n")]
         [InlineData(false, "c init 250\r\nc start\r\nc filter disable\r\n", "M SD2 123 01 AB\r\n", "junk\r\nM SD4 0581 43 00 10 00 1234\r\n")]
         public void GatewayProtocolWritesAndParsesItsText(bool horch, string open, string frame, string reply)
         {
@@ -97,6 +97,50 @@ namespace VelbeFen.Communication.Tests
             }
             Assert.True(events.TryTake(out raised, StandIn.Timeout));
             Assert.Equal("lost", raised);
+            canOpen.Stop();
+            listener.Stop();
+        }
+
+        /// <summary>
+        /// The gateway writes the text in chunks split at '|', then a good frame 0x181: 05 right
+        /// after the last chunk. Each fault is reported in turn, and the frame still arrives.
+        /// </summary>
+        [Theory]
+        [InlineData(CanTransportProtocolType.CanOverHorch, "ID=00000G81 : sD : 01\r\nID=00000181 : sD : 0Z\r\n", "G81", "0Z")]
+        [InlineData(CanTransportProtocolType.CanOverHorch, "ERROR: bus o|ff\r\nnoise\r\nERROR: passive\n", "bus off", "passive")]
+        [InlineData(CanTransportProtocolType.CanOverIxxat, "M SD1 0G81 01 1\r\nM SD1 0181 0Z 1\r\n", "0G81", "0Z")]
+        [InlineData(CanTransportProtocolType.CanOverIxxat, "junk\r\nM XD1 00000181 01 1\r\n|", "XD1")]
+        [InlineData(CanTransportProtocolType.CanOverIxxat, "E 1234 bus off\r\n", "bus off")]
+        public void GatewayFaultsAreReportedInTurnAndLaterFramesArrive(CanTransportProtocolType type, string text, params string[] faults)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            CanOpen canOpen = new CanOpen(type);
+            BlockingCollection<object> events = new BlockingCollection<object>();
+            canOpen.RxError += (sender, e) => events.Add(e.Exception);
+            canOpen.AsyncCanRx += (sender, e) => events.Add(e.CanPacketLog.CanPacket);
+            canOpen.Connect(new CommTcpIpSettings(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port), 500);
+            using (TcpClient gateway = listener.AcceptTcpClient())
+            {
+                string[] chunks = text.Split('|');
+                chunks[chunks.Length - 1] += type == CanTransportProtocolType.CanOverHorch ? "ID=00000181 : sD : 05\r\n" : "M SD1 0181 05 1\r\n";
+                foreach (string chunk in chunks)
+                {
+                    write(gateway.GetStream(), chunk);
+                    System.Threading.Thread.Sleep(300);
+                }
+                object raised;
+                foreach (string fault in faults)
+                {
+                    Assert.True(events.TryTake(out raised, StandIn.Timeout));
+                    Assert.IsType<CanTransportProtocolException>(raised);
+                    Assert.Contains(fault, ((Exception)raised).Message);
+                }
+                Assert.True(events.TryTake(out raised, StandIn.Timeout));
+                CanPacket frame = Assert.IsType<CanPacket>(raised);
+                Assert.Equal(0x181, frame.CobId);
+                Assert.Equal(new byte[] { 0x05 }, frame.Data.Take(frame.DataLength));
+            }
             canOpen.Stop();
             listener.Stop();
         }

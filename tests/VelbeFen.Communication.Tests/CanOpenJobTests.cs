@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -160,6 +161,18 @@ namespace VelbeFen.Communication.Tests
                 "Tx ;000 81 01",
                 "Tx ;601 40 00 10 00 00 00 00 00"
             }, lines);
+
+            // A log file that cannot be written is reported; the bus goes on working.
+            using (StandIn bus = new StandIn(logFile: Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "log.txt")))
+            {
+                BlockingCollection<Exception> errors = new BlockingCollection<Exception>();
+                bus.CanOpen.RxError += (sender, e) => errors.Add(e.Exception);
+                bus.CanOpen.SdoUl(1, 0x1000, 0, timeout);
+                Exception error;
+                Assert.True(errors.TryTake(out error, timeout));
+                Assert.IsAssignableFrom<IOException>(error);
+                Assert.Equal(0x00020192, bus.CanOpen.SdoUl(1, 0x1000, 0, timeout));
+            }
         }
 
         [Fact]

@@ -48,6 +48,11 @@ namespace VelbeFen.Communication.Tests
             Assert.Equal(2, sdo.Subindex);
             Assert.Equal(2, sdo.DataLength);
             Assert.Equal(0x1234, sdo.Data);
+
+            // The bytes past the announced length are padding, whatever their value.
+            new CanOpen(CanTransportProtocolType.CanOverHorch).CanToSdo(0x581, new byte[] { 0x4F, 0x00, 0x20, 0x01, 0x7F, 0x55, 0x55, 0x55 }, 8, sdo);
+            Assert.Equal(1, sdo.DataLength);
+            Assert.Equal(0x7F, sdo.Data);
         }
 
         [Fact]
