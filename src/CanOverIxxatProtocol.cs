@@ -336,7 +336,8 @@ namespace VelbeFen.Communication
                 throw new ArgumentNullException();
             }
             // Frames already buffered by an earlier read are returned first.
-            if (!(res = extractStdCan(rxSb, out cobId, data, out dataLength)))
+            res = extractStdCan(rxSb, out cobId, data, out dataLength);
+            if (!res)
             {
                 while (!res)
                 {
