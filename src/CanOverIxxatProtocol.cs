@@ -222,7 +222,7 @@ namespace VelbeFen.Communication
                                 // data bytes and one trailing part (a timestamp ending in CRLF in
                                 // the gateway's format); this is why four extra parts are
                                 // expected.
-                                string[] rxStrParts = rxStr.Substring(dataPos, end - dataPos + 2).Split(' ');
+                                string[] rxStrParts = rxStr.Substring(dataPos, end - dataPos + rxIxxatTrailerSize).Split(' ');
                                 // The single character after "SD" is the data length, so only 0 to
                                 // 9 can be read; a non-digit throws a FormatException from
                                 // Int32.Parse.
@@ -238,7 +238,7 @@ namespace VelbeFen.Communication
                                         }
                                         catch (Exception ex)
                                         {
-                                            rxPacket.Remove(0, end + 2);     // don't want to see that packet again
+                                            rxPacket.Remove(0, end + rxIxxatTrailerSize);     // don't want to see that packet again
                                             throw new CanTransportProtocolException(strings.IxxatBadHex + " " + rxStrParts[2], ex);
                                         }
                                         if (dataLength > data.Length)
@@ -253,24 +253,24 @@ namespace VelbeFen.Communication
                                             }
                                             catch (Exception ex)
                                             {
-                                                rxPacket.Remove(0, end + 2);     // don't want to see that packet again
+                                                rxPacket.Remove(0, end + rxIxxatTrailerSize);     // don't want to see that packet again
                                                 throw new CanTransportProtocolException(strings.IxxatBadHex + " " + rxStrParts[3 + i], ex);
                                             }
                                         }
                                         // Everything up to and including this line's terminator is
                                         // dropped, including any text before the header.
-                                        rxPacket.Remove(0, end + 2);
+                                        rxPacket.Remove(0, end + rxIxxatTrailerSize);
                                         res = true;
                                     }
                                     else
                                     {
-                                        rxPacket.Remove(dataPos, end + 2 - dataPos);     // don't want to see that packet again
+                                        rxPacket.Remove(dataPos, end + rxIxxatTrailerSize - dataPos);     // don't want to see that packet again
                                         throw new CanTransportProtocolException(strings.IxxatPacketSize);
                                     }
                                 }
                                 else
                                 {
-                                    rxPacket.Remove(dataPos, end + 2 - dataPos);         // don't want to see that packet again
+                                    rxPacket.Remove(dataPos, end + rxIxxatTrailerSize - dataPos);         // don't want to see that packet again
                                     throw new CanTransportProtocolException(strings.IxxatIncorrectCanSize + String.Format(" {0:d}", dataLength));
                                 }
                             }
@@ -278,7 +278,7 @@ namespace VelbeFen.Communication
                             {
                                 // The first line holds no header, so it is discarded and the loop
                                 // looks at the next line.
-                                rxPacket.Remove(0, end + 2);
+                                rxPacket.Remove(0, end + rxIxxatTrailerSize);
                             }
                         }
                         else            // find other packet types than "standard data"
@@ -287,7 +287,7 @@ namespace VelbeFen.Communication
                             // one) is removed and reported instead of returned.
                             dataPos = rxStr.IndexOf(anyDataFrameHeader);
                             string str = rxStr.Substring(dataPos, end - dataPos);
-                            rxPacket.Remove(dataPos, end + 2 - dataPos); // don't want to see that packet again
+                            rxPacket.Remove(dataPos, end + rxIxxatTrailerSize - dataPos); // don't want to see that packet again
                             throw new CanTransportProtocolException(strings.IxxatExtCanMsg + " " + str);
                         }
                     }
@@ -297,11 +297,11 @@ namespace VelbeFen.Communication
                         if (dataPos > -1 && dataPos < end)
                         {
                             string str = rxStr.Substring(dataPos, end - dataPos);
-                            rxPacket.Remove(dataPos, end + 2 - dataPos);     // don't want to see that packet again
+                            rxPacket.Remove(dataPos, end + rxIxxatTrailerSize - dataPos);     // don't want to see that packet again
                             throw new CanTransportProtocolException(strings.IxxatErrorMsg + " " + str);
                         }
                         // Lines that are neither frames nor errors are discarded silently.
-                        rxPacket.Remove(0, end + 2);
+                        rxPacket.Remove(0, end + rxIxxatTrailerSize);
                     }
                 }
                 // The string copy is refreshed after every removal, since all positions are taken
@@ -434,7 +434,7 @@ namespace VelbeFen.Communication
         void setCanBitrate(int bitrate)
         {
             // The bitrate is given in kbit, e.g. 500 sends "c init 500\r\n".
-            string str = string.Format("c init {0}" + rxPacketEnd, bitrate);
+            string str = string.Format("c init {0}" + txPacketEnd, bitrate);
             byte[] strBytes = ascii.GetBytes(str);
             tcpIp.SendData(strBytes, 0, strBytes.Length);
         }
@@ -447,9 +447,9 @@ namespace VelbeFen.Communication
         {
             // The controller is started before the filter is disabled, and both are sent after "c
             // init".
-            byte[] strBytes = ascii.GetBytes("c start" + rxPacketEnd);
+            byte[] strBytes = ascii.GetBytes("c start" + txPacketEnd);
             tcpIp.SendData(strBytes, 0, strBytes.Length);
-            strBytes = ascii.GetBytes("c filter disable" + rxPacketEnd);
+            strBytes = ascii.GetBytes("c filter disable" + txPacketEnd);
             tcpIp.SendData(strBytes, 0, strBytes.Length);
         }
     }
